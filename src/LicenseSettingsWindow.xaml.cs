@@ -21,6 +21,11 @@ public partial class LicenseSettingsWindow : Window
         // the first point where the handle is available.
         SourceInitialized += (_, _) => CaptureProtectionService.ProtectAllNow();
         RefreshChatGptStatus();
+
+        var verified = service.LastVerified;
+        VerifiedText.Text = verified is null
+            ? "La licenza non è ancora stata verificata."
+            : $"Piano: {verified.License?.Plan ?? "n/d"}. Dispositivi consentiti: {verified.License?.MaxDevices.ToString() ?? "n/d"}. Ultima verifica: {verified.LastVerifiedAt:g}.";
     }
 
     /// <summary>

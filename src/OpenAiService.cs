@@ -8,7 +8,8 @@ namespace InvisibleNotesDemo;
 
 public sealed class OpenAiService : IDisposable
 {
-    private const string Endpoint = "https://api.openai.com/v1/responses";
+    private static string Endpoint =>
+        (Environment.GetEnvironmentVariable("OPENAI_BASE_URL") ?? "https://api.openai.com/v1").TrimEnd('/') + "/responses";
     private const string Model = "gpt-5.6-luna";
 
     private readonly HttpClient _httpClient;
